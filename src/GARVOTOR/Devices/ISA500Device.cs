@@ -582,7 +582,7 @@ namespace GARVOTOR.Devices
                     newLine += string.Format(culture, ", {0:0.0}, {1:0.0}, {2:0.0}", status.heading, status.pitch, status.roll);
                 // Without a valid fix the position columns are filled with zeros so every row has
                 // the same column count as the header.
-                if (gps != null && gps.fixQuality != GPS.FixQual.Invalid)
+                if (gps != null && gps.fixQuality != GPS.FixQuality.Invalid)
                 {
                     newLine += string.Format(culture, ", {0:0.000000}, {1:0.000000}, {2:0.000}\r\n", gps.Longitude, gps.Latitude, gps.MSLAltitude);
                 }
