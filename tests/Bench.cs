@@ -87,10 +87,15 @@ namespace Tests
             Write(message);
         }
 
-        public bool Has(string text)
+        public int Count(string text)
         {
             lock (lines)
-                return lines.Exists(l => l.Contains(text));
+                return lines.Count(l => l.Contains(text));
+        }
+
+        public bool Has(string text)
+        {
+            return Count(text) > 0;
         }
 
         protected override void Dispose(bool disposing)

@@ -187,22 +187,22 @@ namespace Tests
                 ISA500Device isa500 = new ISA500Device(0x04DA0005);
                 isa500.NewInfoReceived += seen.Enqueue;
                 isa500.LoadDefaultSettings();
-                Assert.Equal(1482f, isa500.settings.speedOfSound);
                 Assert.Equal("#p\r", isa500.settings.pingInterrogationStr);
-                isa500.settings.speedOfSound = 1500.25f;
-                isa500.settings.parity = ISA500Device.Settings.SerialParity.even;
-                isa500.settings.useTiltCorrection = true;
-                isa500.settings.txPulseWidthUs = 150;
+                var fields = typeof(ISA500Device.Settings).GetFields().Where(f => !f.Name.EndsWith("Count")).ToArray();
+                foreach (var field in fields)
+                {
+                    object value = field.FieldType == typeof(string) ? "#x\r" : field.FieldType == typeof(bool) ? true :
+                        field.FieldType == typeof(float) ? 1.25f + field.Name.Length : field.FieldType == typeof(int) ? field.Name.Length :
+                        Enum.ToObject(field.FieldType, 1);
+                    field.SetValue(isa500.settings, value);
+                }
+                object[] saved = fields.Select(f => f.GetValue(isa500.settings)).ToArray();
                 isa500.SaveSettingToFile(folder + "/a.xml", isa500.settings);
                 Assert.Contains("serial number\" value=\"5\"", File.ReadAllText(folder + "/a.xml"));
 
                 isa500.LoadDefaultSettings();
                 isa500.LoadSettingFromFile(folder + "/a.xml");
-                Assert.Equal(1500.25f, isa500.settings.speedOfSound);
-                Assert.Equal(ISA500Device.Settings.SerialParity.even, isa500.settings.parity);
-                Assert.True(isa500.settings.useTiltCorrection);
-                Assert.Equal(150, isa500.settings.txPulseWidthUs);
-                Assert.Equal("#p\r", isa500.settings.pingInterrogationStr);
+                Assert.Equal(saved, fields.Select(f => f.GetValue(isa500.settings)));
                 Assert.Equal(21, isa500.settings.pingOutputStrCount);
                 Assert.Equal(Enumerable.Repeat(DataType.loadedSettings, 3), seen);
 
@@ -211,7 +211,7 @@ namespace Tests
                 ism3d.SaveSettingToFile(folder + "/b.xml", ism3d.settings);
                 isa500.LoadSettingFromFile(folder + "/b.xml");
                 isa500.LoadSettingFromFile(folder + "/missing.xml");
-                Assert.Equal(1500.25f, isa500.settings.speedOfSound);
+                Assert.Equal(saved, fields.Select(f => f.GetValue(isa500.settings)));
                 Assert.True(log.Has("Invalid Settings file"));
             }
             finally

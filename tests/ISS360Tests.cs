@@ -83,6 +83,7 @@ namespace Tests
             seen.WaitFor(DataType.setup);
             var angles = new System.Collections.Concurrent.ConcurrentQueue<int>();
             iss360.NewInfoReceived += t => { if (t == DataType.getSonarData) angles.Enqueue(iss360.imageLine.angle); };
+            iss360.stdTimeout = 10000;
             iss360.imagePoller.Start(10);
             Bench.Wait(() => angles.Count >= 3);
             iss360.imagePoller.Stop();
@@ -120,8 +121,8 @@ namespace Tests
             Assert.Equal(1000, iss360.imageLine.length);
             Assert.Equal(0xAB, iss360.imageLine.data[0]);
 
-            wire.Reply(0x067C0001, 23, narrow.Take(404).ToArray());
-            Assert.Equal(400, iss360.imageLine.length);
+            wire.Reply(0x067C0001, 23, wide.Take(404).ToArray());
+            Assert.Equal(200, iss360.imageLine.length);
         }
 
         [Fact]

@@ -161,7 +161,7 @@ namespace Tests
             ism3d.LoadDefaultSettings();
             ism3d.SetSettings(ism3d.settings);
             iss360.SetSettings(iss360.settings);
-            Bench.Wait(() => !ism3d.connected && !iss360.connected);
+            Bench.Wait(() => !ism3d.connected && !iss360.connected && log.Count("Warning: settings failed to update") == 3);
         }
 
         [Fact]
@@ -178,6 +178,9 @@ namespace Tests
             jig.NewInfoReceived += t => { if (t == TestJigDevice.DataType.status) jigCount++; };
 
             AutoPoller[] pollers = { isa500.statusPoller, ism3d.statusPoller, iss360.statusPoller, jig.statusPoller };
+            // A reply overdue only after 10 s: the polling goes on by the replies alone.
+            foreach (GarvotorDevice device in new GarvotorDevice[] { isa500, ism3d, iss360, jig })
+                device.stdTimeout = 10000;
             foreach (AutoPoller poller in pollers)
                 poller.Start(20);
             Bench.Wait(() => isa500Count > 3 && ism3dCount > 3 && iss360Count > 3 && jigCount > 3);

@@ -45,6 +45,8 @@ namespace Tests
             jig.SetTrigger(true);
             jig.SetAnalogueMode(TestJigDevice.Settings.AnalogueMode.current);
             Assert.Equal(115200, jig.settings.baudrate);
+            Assert.Equal(TestJigDevice.Settings.SerialMode.RS485, jig.settings.serialMode);
+            Assert.Equal(TestJigDevice.Settings.AnalogueMode.current, jig.settings.analogueMode);
             Assert.True(jig.settings.power && jig.settings.triggerLevel);
             TestJigDevice fresh = Bench.Open(standIn, d => new TestJigDevice(d));
             fresh.NewInfoReceived += seen.Enqueue;
