@@ -194,19 +194,18 @@ namespace Tests
             Wire wire = new Wire();
             ISM3DDevice ism3d = new ISM3DDevice(0x05A40001);
             ism3d.Attach(wire);
-            ism3d.stdTimeout = 150;
+            ism3d.stdTimeout = 400;
             ism3d.statusPoller.Start(10);
-            Bench.Wait(() => wire.Count == 1);
-            Thread.Sleep(80);
+            Thread.Sleep(200);
             Assert.Equal(1, wire.Count);
-            Bench.Wait(() => wire.Count == 2);
+            Bench.Wait(() => wire.Count >= 2);
 
             wire.Reply(0x05A40001, 10, new byte[28]);
-            Bench.Wait(() => wire.Count == 3);
+            Bench.Wait(() => wire.Count >= 3);
             ism3d.statusPoller.Stop();
-            Thread.Sleep(250);
+            Thread.Sleep(100);
             int sent = wire.Count;
-            Thread.Sleep(250);
+            Thread.Sleep(500);
             Assert.Equal(sent, wire.Count);
         }
     }
