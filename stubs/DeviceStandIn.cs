@@ -2,6 +2,7 @@
 // and test jig device classes with the layouts they decode, over UDP on 127.0.0.1 or a serial
 // port, so the library can run where no device is.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -25,7 +26,7 @@ namespace StandIn
         public int config;
         public int firmwareVersion = 0x0102;
         /// <summary>The last payload of each command that reached the device.</summary>
-        public readonly Dictionary<int, byte[]> received = new Dictionary<int, byte[]>();
+        public readonly ConcurrentDictionary<int, byte[]> received = new ConcurrentDictionary<int, byte[]>();
         /// <summary>Commands left unanswered, as by a device whose reply is lost.</summary>
         public readonly HashSet<int> unanswered = new HashSet<int>();
         public bool echo;
