@@ -290,13 +290,20 @@ namespace StandIn
         }
 
         /// <summary>
-        /// Time of flight to and from a bottom 10 m away, give or take a metre as time goes on,
-        /// at the speed of sound in the settings.
+        /// The path to and from a bottom 10 m away, give or take a metre as time goes on.
+        /// </summary>
+        private static float EchoPath(float t)
+        {
+            return 2 * (10f + MathF.Sin(t));
+        }
+
+        /// <summary>
+        /// Time of flight of that path at the speed of sound in the settings.
         /// </summary>
         private float EchoTof(float t)
         {
             int i = 8;
-            return 2 * (10f + MathF.Sin(t)) / CommsMgr.GetfloatValue(settings, ref i);
+            return EchoPath(t) / CommsMgr.GetfloatValue(settings, ref i);
         }
 
         private byte[] Status(float t)
@@ -309,10 +316,8 @@ namespace StandIn
             {
                 // echo flags and count; time of flight, distance, correlation, energy, temperature,
                 // 12 V; trigger and USB flags
-                float tof = EchoTof(t);
-                int i = 8;
                 status.AddRange(new byte[] { 0x03, 1 });
-                status.AddRange(Floats(tof, tof * CommsMgr.GetfloatValue(settings, ref i), 0.9f, 120f, 12f + 0.5f * MathF.Sin(t / 10), 12.1f));
+                status.AddRange(Floats(EchoTof(t), EchoPath(t), 0.9f, 120f, 12f + 0.5f * MathF.Sin(t / 10), 12.1f));
                 status.Add(0x00);
             }
             status.AddRange(orientation);
