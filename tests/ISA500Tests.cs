@@ -168,10 +168,10 @@ namespace Tests
             isa500.SetAnalogueOutDac(ISA500Device.DacMode.dac0to11v, 5.5);
             isa500.SetAnalogueOutDac(ISA500Device.DacMode.dac0to20ma, 10);
             isa500.SetAnalogueOutDac(ISA500Device.DacMode.dac0to24ma, 12);
-            isa500.SetAnalogueOutDac(ISA500Device.DacMode.dac4to20ma, 1000);
+            isa500.SetAnalogueOutDac(ISA500Device.DacMode.dac4to20ma, 12);
             isa500.SetAnalogueOutDac(ISA500Device.DacMode.dac0to5v5, 6);
             int[] counts = wire.sent.Select(p => p.payload[1] | p.payload[2] << 8).ToArray();
-            Assert.Equal(new[] { 32768, 32768, 32768, 1000, 65535 }, counts);
+            Assert.Equal(new[] { 32768, 32768, 32768, 32768, 65535 }, counts);
             Assert.Equal(new byte[] { 1, 6, 7, 5, 0 }, wire.sent.Select(p => p.payload[0]));
         }
 

@@ -654,11 +654,12 @@ namespace GARVOTOR.Devices
                 payload[index] |= 0x08;
             index++;
             CommsMgr.Pack32BitValue(settings.pingAutoIntervalMs, payload, ref index);
-            // Length byte counts UTF-16 characters, not UTF-8 bytes, so a string with non-ASCII
-            // characters packs fewer bytes than its encoded form; the field is fixed at 20 bytes
-            // after this length byte.
-            payload[index++] = (byte)settings.pingInterrogationStr.Length;
-            Buffer.BlockCopy(Encoding.UTF8.GetBytes(settings.pingInterrogationStr), 0, payload, index, settings.pingInterrogationStr.Length);
+            // The length byte counts the UTF-8 bytes copied, at most the 20 bytes of the field
+            // that follows it.
+            byte[] str = Encoding.UTF8.GetBytes(settings.pingInterrogationStr);
+            int strLen = Math.Min(str.Length, 20);
+            payload[index++] = (byte)strLen;
+            Buffer.BlockCopy(str, 0, payload, index, strLen);
             // Skip the full 20-byte string field so the following flags land at the same offsets
             // the settings reply uses.
             index += 20;
@@ -674,8 +675,10 @@ namespace GARVOTOR.Devices
                 payload[index] |= 0x08;
             index++;
             CommsMgr.Pack32BitValue(settings.ahrsAutoIntervalMs, payload, ref index);
-            payload[index++] = (byte)settings.ahrsInterrogationStr.Length;
-            Buffer.BlockCopy(Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr), 0, payload, index, settings.ahrsInterrogationStr.Length);
+            str = Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr);
+            strLen = Math.Min(str.Length, 20);
+            payload[index++] = (byte)strLen;
+            Buffer.BlockCopy(str, 0, payload, index, strLen);
             index += 20;
 
             // Only the output string ids are written; the count bytes read from the settings reply
@@ -734,6 +737,7 @@ namespace GARVOTOR.Devices
             byte[] payload = new byte[3];
             payload[index++] = (byte)mode;
             double scale = 1;
+            double offset = 0;
             switch (mode)
             {
                 case DacMode.dac0to11v:
@@ -741,6 +745,10 @@ namespace GARVOTOR.Devices
                     break;
                 case DacMode.dac0to5v5:
                     scale = 5.5d / 65535;
+                    break;
+                case DacMode.dac4to20ma:
+                    offset = 4;
+                    scale = 16d / 65535;
                     break;
                 case DacMode.dac0to20ma:
                     scale = 20d / 65535;
@@ -750,9 +758,10 @@ namespace GARVOTOR.Devices
                     break;
             }
             // Round to the nearest DAC step; e.g. 2.75 in dac0to5v5 mode gives 2.75 / (5.5 /
-            // 65535) + 0.5 = 32768. Modes without a case keep a scale of 1, so the value is sent
-            // as raw counts.
-            int dacValue = (int)((value / scale) + 0.5);
+            // 65535) + 0.5 = 32768. In dac4to20ma mode the range starts at 4 mA, so 12 mA also
+            // gives 32768. Modes without a case keep a scale of 1, so the value is sent as raw
+            // counts.
+            int dacValue = (int)(((value - offset) / scale) + 0.5);
             // Clamp to the 16-bit DAC range; there is no lower clamp, so a negative value is
             // packed as is.
             if (dacValue > 65535) dacValue = 65535;

@@ -381,11 +381,12 @@ namespace GARVOTOR.Devices
             if (settings.ahrsUseString) payload[ix] |= 0x08;
             ix++;
             CommsMgr.Pack32BitValue(settings.ahrsAutoIntervalMs, payload, ref ix);
-            // The length byte counts characters, but the copy below writes UTF-8 bytes, so the two
-            // only match for single-byte characters. The 20-byte field leaves room for at most 20
-            // characters.
-            payload[ix++] = (byte) settings.ahrsInterrogationStr.Length;
-            Buffer.BlockCopy(Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr), 0, payload, ix, settings.ahrsInterrogationStr.Length);
+            // The length byte counts the UTF-8 bytes copied, at most the 20 bytes of the field
+            // that follows it.
+            var str = Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr);
+            var strLen = Math.Min(str.Length, 20);
+            payload[ix++] = (byte) strLen;
+            Buffer.BlockCopy(str, 0, payload, ix, strLen);
             ix += 20;
             payload[ix++] = (byte)settings.ahrsOutputStr;
 
