@@ -98,7 +98,7 @@ namespace GARVOTOR.Devices
                     case Command.getSettings:
                         // Layout is baud (4), serial mode, analogue mode, power, trigger: 8 bytes
                         // in all. A shorter reply leaves settings unchanged.
-                        if (packet.payload.Length < 8) break;
+                        if (PayloadTooShort(packet, 8)) break;
                         settings.baudrate = CommsMgr.Get32BitValue(packet.payload, ref offset);
                         settings.serialMode = (Settings.SerialMode)packet.payload[offset++];
                         settings.analogueMode = (Settings.AnalogueMode)packet.payload[offset++];
