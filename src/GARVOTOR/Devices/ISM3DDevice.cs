@@ -81,8 +81,8 @@ namespace GARVOTOR.Devices
             culture = new CultureInfo("en-GB");
             status   = new Status();
             settings = new Settings();
-            // These numbers are passed to Ahrs as given. Their meaning is defined by Ahrs.
-            ahrs     = new Ahrs(this, 11, 14, 15, 16, 17, 18, 19);
+            ahrs     = new Ahrs(this, (int)Command.getImuData, (int)Command.getImuCal, (int)Command.setGyroBias,
+                (int)Command.setAccelBias, (int)Command.setMagBias, (int)Command.autoAccelBias, (int)Command.autoGyroBias);
 
             ReplyReceived    += ISM3DReplyReceived;
             ReplyTimeOut     += ISM3DReplyTimeOut;
@@ -95,9 +95,8 @@ namespace GARVOTOR.Devices
             status.q2      = 0.0f;
             status.q3      = 0.0f;
             
-            // Starts a poller with the value 10, which this class's getStatus replies acknowledge
-            // through ReplyReceived.
-            statusPoller = new AutoPoller(this, 10);
+            // getStatus replies acknowledge this poller through ReplyReceived.
+            statusPoller = new AutoPoller(this, (int)Command.getStatus);
         }
 
         public class Status

@@ -64,7 +64,8 @@ namespace GARVOTOR.Devices
             adcData = new List<short>();
             xcData = new List<float>();
             energyData = new List<float>();
-            ahrs = new Ahrs(this, 11, 14, 15, 16, 17, 18, 19);
+            ahrs = new Ahrs(this, (int)Command.getImuData, (int)Command.getImuCal, (int)Command.setGyroBias,
+                (int)Command.setAccelBias, (int)Command.setMagBias, (int)Command.autoAccelBias, (int)Command.autoGyroBias);
 
 
             // ReplyReceived and ReplyTimeOut are attached once per instance, and both constructors
