@@ -213,28 +213,28 @@ namespace GARVOTOR.Devices
                     case Command.getSettings:  //53 bytes
                         if (!PayloadLengthWrong(packet, 53))
                         {
-                            settings.baudrate = (Int32)CommsMgr.Get32BitValue(packet.payload, ref i);
+                            settings.baudrate = CommsMgr.Get32BitValue(packet.payload, ref i);
                             settings.parity = (Settings.SerialParity)packet.payload[i++];
                             settings.wordLength = packet.payload[i++];
                             settings.stopBits = packet.payload[i++];
                             settings.serialMode = (Settings.SerialMode)packet.payload[i++];
-                            settings.mode = (int)CommsMgr.Get32BitValue(packet.payload, ref i);
+                            settings.mode = CommsMgr.Get32BitValue(packet.payload, ref i);
                             settings.headingOffset = CommsMgr.GetfloatValue(packet.payload, ref i);                            
                             settings.pitchOffset = CommsMgr.GetfloatValue(packet.payload, ref i);
                             settings.rollOffset = CommsMgr.GetfloatValue(packet.payload, ref i);
                             // Bit 0 is inverted on the wire: a clear bit means inertial mode is
                             // on. SetSettings sets 0x01 only when inertialMode is false, so both
                             // directions must change together.
-                            settings.inertialMode = (packet.payload[i] & 0x00000001) != 0x00000001 ? true : false;
-                            settings.orientationHorizontal = (packet.payload[i] & 0x00000002) == 0x00000002 ? true : false;
-                            settings.orientationInverted = (packet.payload[i] & 0x00000004) == 0x00000004 ? true : false;
+                            settings.inertialMode = (packet.payload[i] & 0x00000001) != 0x00000001;
+                            settings.orientationHorizontal = (packet.payload[i] & 0x00000002) == 0x00000002;
+                            settings.orientationInverted = (packet.payload[i] & 0x00000004) == 0x00000004;
                             i++;
                             // The second flags byte uses bits 0x04 and 0x08 only; bits 0x01 and
                             // 0x02 are not read here and are always sent as zero.
-                            settings.ahrsUseAutoInterval = (packet.payload[i] & 0x00000004) == 0x00000004 ? true : false;
-                            settings.ahrsUseString = (packet.payload[i] & 0x00000008) == 0x00000008 ? true : false;
+                            settings.ahrsUseAutoInterval = (packet.payload[i] & 0x00000004) == 0x00000004;
+                            settings.ahrsUseString = (packet.payload[i] & 0x00000008) == 0x00000008;
                             i++;
-                            settings.ahrsAutoIntervalMs = (int)CommsMgr.Get32BitValue(packet.payload, ref i);
+                            settings.ahrsAutoIntervalMs = CommsMgr.Get32BitValue(packet.payload, ref i);
                             var lenB =  packet.payload[i++];
 
                             // The interrogation string always occupies a fixed 20-byte field
@@ -440,7 +440,7 @@ namespace GARVOTOR.Devices
             if (!Enum.IsDefined(enumType, str)) 
                 return 0;
 
-            return Convert.ToInt32(Enum.Parse(enumType, str) as Enum);
+            return Convert.ToInt32(Enum.Parse(enumType, str));
         }
 
         public void LoadSettingFromFile(string fileName)

@@ -94,7 +94,7 @@ namespace GARVOTOR.Devices
         void ISS360ReplyTimeOut(Ipacket packetx, int timeout)
         {
             PacketV1 packet = (PacketV1)packetx;
-            if (packet.header.command == (int)ISS360Device.Command.setSettings)
+            if (packet.header.command == (int)Command.setSettings)
             {
                 Log.AddLine("Warning: settings failed to update");
             }
@@ -592,11 +592,8 @@ namespace GARVOTOR.Devices
         /// </summary>
         int GetEnumValue(Type enumType, string str)
         {
-            int val;
-
             if (!Enum.IsDefined(enumType, str)) return 0 ;
-            val = Convert.ToInt32(Enum.Parse(enumType, str) as Enum);
-            return val;
+            return Convert.ToInt32(Enum.Parse(enumType, str));
         }
 
 
