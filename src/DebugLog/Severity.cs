@@ -1,7 +1,3 @@
-using System.IO.Ports;
-using System.Timers;
-
-
 namespace DebugLog
 {
     /// <summary>

@@ -1,9 +1,3 @@
-using Comms.Packet;
-using Comms;
-using Comms.Serial;
-using Comms.Network;
-
-
 namespace GARVOTOR.Devices
 {
     /// <summary>

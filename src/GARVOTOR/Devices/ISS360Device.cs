@@ -1,13 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Comms.Packet;
-using GARVOTOR.Devices;
 using Comms;
-using Comms.Serial;
-using Comms.Network;
-using System.Windows;
-
-
 
 namespace GARVOTOR.Devices
 {

@@ -1,11 +1,5 @@
 using Comms.Packet;
-using GARVOTOR.Devices;
 using Comms;
-using Comms.Serial;
-using Comms.Network;
-using System.Windows;
-
-
 
 namespace GARVOTOR.Devices
 {
