@@ -23,7 +23,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job6_GetStatus_DecodesEchoPowerFlagsAndOrientation()
+        public void GetStatus_DecodesEchoPowerFlagsAndOrientation()
         {
             ISA500Device isa500 = Open();
             isa500.GetStatus();
@@ -81,7 +81,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job7_SetSettings_WithAndWithoutConfirm_ComeBackTheSame()
+        public void SetSettings_WithAndWithoutConfirm_ComeBackTheSame()
         {
             using LogLines log = new LogLines();
             ISA500Device isa500 = Open();
@@ -123,7 +123,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job8_GetEchoData_FillsEchoes()
+        public void GetEchoData_FillsEchoes()
         {
             ISA500Device isa500 = Open();
             isa500.GetEchoData();
@@ -134,7 +134,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job9_GetWaveForm_BatchByBatchUntilEmptyBatch()
+        public void GetWaveForm_BatchByBatchUntilEmptyBatch()
         {
             ISA500Device isa500 = Open();
             isa500.GetWaveForm();
@@ -146,7 +146,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job10_Commands_ReachTheDevice()
+        public void Commands_ReachTheDevice()
         {
             ISA500Device isa500 = Open();
             isa500.Ping();
@@ -176,7 +176,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job11_SettingsFile_SavedLoadedDefaulted_OtherFilesRefused()
+        public void SettingsFile_SavedLoadedDefaulted_OtherFilesRefused()
         {
             CultureInfo culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = new CultureInfo("de-DE");
@@ -221,7 +221,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job12_Log_RowsWithOrientationAndGpsColumns()
+        public void Log_RowsWithOrientationAndGpsColumns()
         {
             string folder = Bench.NewFolder();
             ISA500Device isa500 = Open();

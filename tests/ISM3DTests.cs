@@ -22,7 +22,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job5_Ahrs_ImuDataCalibrationAndBiases()
+        public void Ahrs_ImuDataCalibrationAndBiases()
         {
             ISM3DDevice ism3d = Open();
             ism3d.ahrs.GetImuData();
@@ -43,7 +43,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job13_GetStatus_HeadingPitchRollQuaternion()
+        public void GetStatus_HeadingPitchRollQuaternion()
         {
             ISM3DDevice ism3d = Open();
             ism3d.GetStatus();
@@ -56,7 +56,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job14_Settings_RoundTrip_InertialBitInvertedBothWays()
+        public void Settings_RoundTrip_InertialBitInvertedBothWays()
         {
             ISM3DDevice ism3d = Open();
             ism3d.GetSettings();
@@ -89,7 +89,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job15_TestUart_ReachesTheDevice()
+        public void TestUart_ReachesTheDevice()
         {
             ISM3DDevice ism3d = Open();
             ism3d.TestUart();
@@ -97,7 +97,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job16_SettingsFile_SavedLoadedDefaulted()
+        public void SettingsFile_SavedLoadedDefaulted()
         {
             using LogLines log = new LogLines();
             string folder = Bench.NewFolder();
@@ -123,7 +123,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job17_Log_RowsWithOrientation()
+        public void Log_RowsWithOrientation()
         {
             string folder = Bench.NewFolder();
             ISM3DDevice ism3d = Open();

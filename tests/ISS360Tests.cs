@@ -19,7 +19,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job18_GetStatus_WithBufferLevel()
+        public void GetStatus_WithBufferLevel()
         {
             ISS360Device iss360 = Open();
             System.Threading.Thread.Sleep(200);
@@ -30,7 +30,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job19_Settings_RoundTrip()
+        public void Settings_RoundTrip()
         {
             ISS360Device iss360 = Open();
             iss360.GetSettings();
@@ -56,7 +56,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job20_SetSetup_ReadsTheSetupBack()
+        public void SetSetup_ReadsTheSetupBack()
         {
             ISS360Device iss360 = Open();
             iss360.GetSetup();
@@ -76,7 +76,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job21_ImagePoller_BringsLinesWithSteppingAngle()
+        public void ImagePoller_BringsLinesWithSteppingAngle()
         {
             ISS360Device iss360 = Open();
             iss360.GetSetup();
@@ -126,7 +126,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job22_Buffers_ReadChunkByChunkUntilEmpty()
+        public void Buffers_ReadChunkByChunkUntilEmpty()
         {
             ISS360Device iss360 = Open();
             iss360.GetAdcBuffer();
@@ -144,7 +144,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job23_Commands_ReachTheDevice()
+        public void Commands_ReachTheDevice()
         {
             ISS360Device iss360 = Open();
             iss360.HomeHead(true);
@@ -158,7 +158,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job24_SettingsFile_SavedLoadedDefaulted()
+        public void SettingsFile_SavedLoadedDefaulted()
         {
             string folder = Bench.NewFolder();
             ISS360Device iss360 = new ISS360Device();

@@ -78,7 +78,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job1_SerialLink_DeviceAnswersOverPtyPair()
+        public void SerialLink_DeviceAnswersOverPtyPair()
         {
             string folder = Bench.NewFolder();
             using Process socat = Process.Start("socat", $"pty,raw,echo=0,link={folder}/pc pty,raw,echo=0,link={folder}/device");
@@ -108,7 +108,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job2_Discover_LearnsDeviceThenOpensItAsItsClass()
+        public void Discover_LearnsDeviceThenOpensItAsItsClass()
         {
             DeviceStandIn standIn = new DeviceStandIn(DevicePid.ISA500, 77) { firmwareVersion = 0x0203 };
             ISA500Device isa500 = Bench.Open(standIn, found =>
@@ -128,7 +128,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job3_ReplyTimeout_RaisedLoggedAndDisconnects()
+        public void ReplyTimeout_RaisedLoggedAndDisconnects()
         {
             using LogLines log = new LogLines();
             DeviceStandIn isa500StandIn = new DeviceStandIn(DevicePid.ISA500);
@@ -165,7 +165,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job4_StatusPoller_BringsStatusAgainAndAgain()
+        public void StatusPoller_BringsStatusAgainAndAgain()
         {
             int isa500Count = 0, ism3dCount = 0, iss360Count = 0, jigCount = 0;
             ISA500Device isa500 = Bench.Open(new DeviceStandIn(DevicePid.ISA500), d => new ISA500Device(d));

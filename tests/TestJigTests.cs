@@ -19,7 +19,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job25_GetStatus_ButtonTemperatureAnalogue()
+        public void GetStatus_ButtonTemperatureAnalogue()
         {
             TestJigDevice jig = Open();
             jig.GetStatus();
@@ -34,7 +34,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job26_SetCommands_ChangeLocalAndDeviceSettings()
+        public void SetCommands_ChangeLocalAndDeviceSettings()
         {
             TestJigDevice jig = Open();
             jig.GetSettings();
@@ -59,7 +59,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job27_FindClient_DescriptorOfDeviceOnJig()
+        public void FindClient_DescriptorOfDeviceOnJig()
         {
             TestJigDevice jig = Open();
             jig.FindClient();
@@ -71,7 +71,7 @@ namespace Tests
         }
 
         [Fact]
-        public void Job28_LoadDefaultSettings_ResetsBaudAndMode()
+        public void LoadDefaultSettings_ResetsBaudAndMode()
         {
             TestJigDevice jig = new TestJigDevice();
             jig.NewInfoReceived += seen.Enqueue;
