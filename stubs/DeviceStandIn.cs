@@ -9,7 +9,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Numerics;
-using System.Text;
 using System.Threading;
 using Comms;
 using Comms.Framing;
@@ -75,8 +74,7 @@ namespace StandIn
                     settings[25] = 0x08;
                     i = 26;
                     CommsMgr.Pack32BitValue(1000, settings, ref i);
-                    settings[i++] = 3;
-                    Encoding.ASCII.GetBytes("#o\r", 0, 3, settings, i);
+                    CommsMgr.PackString("#o\r", 20, settings, ref i);
                     settings[51] = 1;
                     break;
                 case DevicePid.ISS360:

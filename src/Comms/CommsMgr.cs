@@ -1,5 +1,6 @@
 using System;
 using System.Buffers.Binary;
+using System.Text;
 
 namespace Comms
 {
@@ -46,6 +47,19 @@ namespace Comms
         {
             BinaryPrimitives.WriteSingleLittleEndian(data.AsSpan(index), value);
             index += 4;
+        }
+
+        /// <summary>
+        /// A length byte, then the UTF-8 bytes of the value in a field of fieldLength bytes; the
+        /// length counts the bytes copied, cut to the field. index moves past the whole field.
+        /// </summary>
+        public static void PackString(string value, int fieldLength, byte[] data, ref int index)
+        {
+            byte[] bytes = Encoding.UTF8.GetBytes(value);
+            int length = Math.Min(bytes.Length, fieldLength);
+            data[index++] = (byte)length;
+            Buffer.BlockCopy(bytes, 0, data, index, length);
+            index += fieldLength;
         }
     }
 }

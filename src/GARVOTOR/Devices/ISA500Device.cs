@@ -654,15 +654,9 @@ namespace GARVOTOR.Devices
                 payload[index] |= 0x08;
             index++;
             CommsMgr.Pack32BitValue(settings.pingAutoIntervalMs, payload, ref index);
-            // The length byte counts the UTF-8 bytes copied, at most the 20 bytes of the field
-            // that follows it.
-            byte[] str = Encoding.UTF8.GetBytes(settings.pingInterrogationStr);
-            int strLen = Math.Min(str.Length, 20);
-            payload[index++] = (byte)strLen;
-            Buffer.BlockCopy(str, 0, payload, index, strLen);
-            // Skip the full 20-byte string field so the following flags land at the same offsets
-            // the settings reply uses.
-            index += 20;
+            // The string takes its full 20-byte field so the following flags land at the same
+            // offsets the settings reply uses.
+            CommsMgr.PackString(settings.pingInterrogationStr, 20, payload, ref index);
 
             payload[index] = 0x00;
             if (settings.ahrsUseTrigger)
@@ -675,11 +669,7 @@ namespace GARVOTOR.Devices
                 payload[index] |= 0x08;
             index++;
             CommsMgr.Pack32BitValue(settings.ahrsAutoIntervalMs, payload, ref index);
-            str = Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr);
-            strLen = Math.Min(str.Length, 20);
-            payload[index++] = (byte)strLen;
-            Buffer.BlockCopy(str, 0, payload, index, strLen);
-            index += 20;
+            CommsMgr.PackString(settings.ahrsInterrogationStr, 20, payload, ref index);
 
             // Only the output string ids are written; the count bytes read from the settings reply
             // are not part of this payload, so the layout differs from the reply from here on.

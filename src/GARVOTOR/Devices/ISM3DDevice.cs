@@ -380,13 +380,7 @@ namespace GARVOTOR.Devices
             if (settings.ahrsUseString) payload[ix] |= 0x08;
             ix++;
             CommsMgr.Pack32BitValue(settings.ahrsAutoIntervalMs, payload, ref ix);
-            // The length byte counts the UTF-8 bytes copied, at most the 20 bytes of the field
-            // that follows it.
-            var str = Encoding.UTF8.GetBytes(settings.ahrsInterrogationStr);
-            var strLen = Math.Min(str.Length, 20);
-            payload[ix++] = (byte) strLen;
-            Buffer.BlockCopy(str, 0, payload, ix, strLen);
-            ix += 20;
+            CommsMgr.PackString(settings.ahrsInterrogationStr, 20, payload, ref ix);
             payload[ix++] = (byte)settings.ahrsOutputStr;
 
             // With confirm false the message is sent with a zero timeout. No reply is awaited, so
