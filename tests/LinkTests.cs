@@ -196,7 +196,8 @@ namespace Tests
             ism3d.Attach(wire);
             ism3d.stdTimeout = 400;
             ism3d.statusPoller.Start(10);
-            Thread.Sleep(200);
+            Bench.Wait(() => wire.Count >= 1);
+            Thread.Sleep(100);
             Assert.Equal(1, wire.Count);
             Bench.Wait(() => wire.Count >= 2);
 
